@@ -112,6 +112,6 @@ internal sealed class CameraPitchLimits : IDisposable
         // Clears active only if it still points here, so a newer instance stays registered.
         if (active == this)
             active = null;
-        harmony.UnpatchSelf();
+        harmony.UnpatchAll(harmony.Id);
     }
 }

@@ -119,7 +119,7 @@ internal sealed class GrabAimAlignment : IDisposable
     {
         if (active == this)
             active = null;
-        harmony.UnpatchSelf();
+        harmony.UnpatchAll(harmony.Id);
         // Destroyed here because it was marked to survive scene loads.
         if (aimView)
             UnityEngine.Object.Destroy(aimView.gameObject);

@@ -673,7 +673,7 @@ namespace SolteDor.FirstPersonBody
             ThirdPersonCompatibility.Owner = null;
             if (thirdPersonHarmony != null)
             {
-                thirdPersonHarmony.UnpatchSelf();
+                thirdPersonHarmony.UnpatchAll(thirdPersonHarmony.Id);
             }
         }
     }
