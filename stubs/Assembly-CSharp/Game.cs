@@ -10,10 +10,7 @@ public class GameDirector : MonoBehaviour
     public enum gameState
     {
         Load,
-        Start,
-        Main,
-        Outro,
-        End
+        Main
     }
 
     public static GameDirector instance;

@@ -112,8 +112,7 @@ namespace UnityEngine
 
     public enum EventType
     {
-        Repaint = 7,
-        Layout = 8
+        Repaint
     }
 
     public static class Debug
