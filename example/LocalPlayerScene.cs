@@ -112,7 +112,11 @@ public sealed class LocalPlayerScene : IDisposable
         }
     }
 
-    public void Dispose() => EngineLoop.Quit();
+    public void Dispose()
+    {
+        EngineLoop.Quit();
+        Directory.Delete(Paths.ConfigPath, true);
+    }
 
     private static T Add<T>(string name, Transform parent = null, float x = 0f, float y = 0f, float z = 0f) where T : Component =>
         Node(name, parent, x, y, z).gameObject.AddComponent<T>();

@@ -7,6 +7,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 
 namespace UnityEngine
@@ -47,8 +48,6 @@ namespace UnityEngine
         private protected virtual void OnDestroyed()
         {
         }
-
-        public override string ToString() => objectName;
     }
 
     public class MissingReferenceException : Exception
@@ -154,18 +153,7 @@ namespace UnityEngine
             }
         }
 
-        internal List<T> Components<T>()
-        {
-            List<T> found = new List<T>();
-            foreach (Component component in components)
-            {
-                if (component is T match)
-                {
-                    found.Add(match);
-                }
-            }
-            return found;
-        }
+        internal List<T> Components<T>() => components.OfType<T>().ToList();
 
         private protected override void OnDestroyed()
         {
@@ -196,18 +184,7 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
 
-        private protected override void OnDestroyed()
-        {
-            if (this is Behaviour behaviour)
-            {
-                if (gameObject.activeInHierarchy)
-                {
-                    behaviour.Activate(false);
-                }
-                behaviour.Send("OnDestroy");
-            }
-            gameObject.components.Remove(this);
-        }
+        private protected override void OnDestroyed() => gameObject.components.Remove(this);
     }
 
     public class Behaviour : Component
@@ -243,6 +220,16 @@ namespace UnityEngine
             {
                 Send(active ? "OnEnable" : "OnDisable");
             }
+        }
+
+        private protected override void OnDestroyed()
+        {
+            if (gameObject.activeInHierarchy)
+            {
+                Activate(false);
+            }
+            Send("OnDestroy");
+            base.OnDestroyed();
         }
 
         /// <summary>Calls the behaviour's parameterless method of that name, if it has one.</summary>
