@@ -71,8 +71,7 @@ namespace UnityEngine
             All.Add(this);
         }
 
-        public Transform transform => this ? ownTransform : throw new MissingReferenceException(
-            "The object of type 'GameObject' has been destroyed but you are still trying to access it.");
+        public Transform transform => this ? ownTransform : throw new MissingReferenceException("'" + name + "' is destroyed.");
         public int layer { get; set; }
         public bool activeSelf { get; private set; } = true;
         public bool activeInHierarchy => activeSelf && (!ownTransform.parent || ownTransform.parent.gameObject.activeInHierarchy);
