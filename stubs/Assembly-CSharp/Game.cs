@@ -45,7 +45,6 @@ public class RunManager : MonoBehaviour
 public enum MenuPageIndex
 {
     Main,
-    Settings,
     Escape
 }
 
