@@ -18,9 +18,9 @@ using UnityEngine.Rendering;
 namespace SolteDor.FirstPersonBody
 {
     /// <summary>
-    /// Pairs one source renderer with its copy and owns the copy's GameObject, which Dispose
-    /// destroys. It also holds the source shadow and rendering state that Show saves, so that Hide
-    /// can put it back.
+    /// Pairs one source renderer with its copy and owns the copy's GameObject and head mask, which
+    /// Dispose destroys. It also holds the source shadow and rendering state that Show saves, so
+    /// that Hide can put it back.
     /// </summary>
     internal sealed class BodyRenderer : IDisposable
     {
@@ -30,7 +30,7 @@ namespace SolteDor.FirstPersonBody
         readonly Mesh mesh;
         readonly PoseTransform viewPose, rootBonePose;
         readonly PoseTransform[] bonePoses;
-        readonly Transform head, chest, lowerTorso;
+        readonly Transform head, chest, lowerTorso, headMask;
         readonly List<Material> currentMaterials = new List<Material>();
         readonly bool uma;
         bool hasPropertyBlocks;
@@ -44,7 +44,7 @@ namespace SolteDor.FirstPersonBody
 
         BodyRenderer(Renderer source, Renderer copy, MeshFilter filter,
             Mesh mesh, PoseTransform viewPose, PoseTransform rootBonePose,
-            PoseTransform[] bonePoses, Transform head, bool uma)
+            PoseTransform[] bonePoses, Transform head, Transform headMask, bool uma)
         {
             Source = source;
             this.copy = copy;
@@ -56,6 +56,7 @@ namespace SolteDor.FirstPersonBody
             this.rootBonePose = rootBonePose;
             this.bonePoses = bonePoses;
             this.head = head;
+            this.headMask = headMask;
             this.uma = uma;
             // Walks up from the head's parent to the skin's root bone, not including it, and keeps
             // the first "Chest" and the first hips-like bone found, which are the ones nearest the
@@ -144,6 +145,7 @@ namespace SolteDor.FirstPersonBody
             Renderer result;
             PoseTransform rootBonePose = null;
             PoseTransform[] bonePoses = null;
+            Transform headMask = null;
             if (skinned)
             {
                 SkinnedMeshRenderer sk = copy.AddComponent<SkinnedMeshRenderer>();
@@ -156,7 +158,6 @@ namespace SolteDor.FirstPersonBody
                 sk.localBounds = skinned.localBounds;
                 sk.quality = skinned.quality;
                 sk.skinnedMotionVectors = false;
-                Transform headMask = null;
                 if (head)
                 {
                     // Parented under the posed head and scaled to 0.0001, so vertices weighted to
@@ -193,7 +194,7 @@ namespace SolteDor.FirstPersonBody
             }
             copy.SetActive(true);
             return new BodyRenderer(source, result, filter, mesh,
-                viewPose, rootBonePose, bonePoses, head, uma);
+                viewPose, rootBonePose, bonePoses, head, headMask, uma);
         }
 
         /// <summary>
@@ -291,13 +292,15 @@ namespace SolteDor.FirstPersonBody
 
         /// <summary>
         /// Restores the source through Hide before destroying the copy's GameObject, which also
-        /// holds the copy renderer.
+        /// holds the copy renderer, and the head mask, which sits under the pose rig instead.
         /// </summary>
         public void Dispose()
         {
             Hide();
             if (copy)
                 UnityEngine.Object.Destroy(copy.gameObject);
+            if (headMask)
+                UnityEngine.Object.Destroy(headMask.gameObject);
         }
     }
 

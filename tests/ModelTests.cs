@@ -37,6 +37,10 @@ public sealed class ModelTests : SceneTest
         Assert.True(mask.lossyScale.x < 0.001f);
         Assert.Same(mask, bones[Array.FindIndex(sources, bone => bone.name == "Hair")]);
         Assert.Equal("Chest", bones[Array.FindIndex(sources, bone => bone.name == "Chest")].name);
+
+        Body.sharedMesh = new Mesh();
+        Scene.Frames(50);
+        Assert.False(mask);
     }
 
     [Fact]
