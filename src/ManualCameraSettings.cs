@@ -45,20 +45,20 @@ internal sealed class ManualCameraSettings
     {
         // BepInEx clamps values set on an entry to its acceptable range, so repeated keyboard
         // steps stop at these limits.
-        var tenCm = new AcceptableValueRange<float>(-MaxOffsetCm, MaxOffsetCm);
-        var maxPitch = new AcceptableValueRange<float>(0f, MaxPitchDeg);
+        var offsetRange = new AcceptableValueRange<float>(-MaxOffsetCm, MaxOffsetCm);
+        var pitchRange = new AcceptableValueRange<float>(0f, MaxPitchDeg);
         horizontalOffset = config.Bind(Section, "HorizontalOffsetCm", 0f,
-            new ConfigDescription("Camera offset in cm. Negative is left and positive is right.", tenCm));
+            new ConfigDescription("Camera offset in cm. Negative is left and positive is right.", offsetRange));
         verticalOffset = config.Bind(Section, "VerticalOffsetCm", 5f,
-            new ConfigDescription("Camera offset in cm. Negative is down and positive is up.", tenCm));
+            new ConfigDescription("Camera offset in cm. Negative is down and positive is up.", offsetRange));
         depthOffset = config.Bind(Section, "DepthOffsetCm", -23f,
             new ConfigDescription(
-                "Camera offset along the model's horizontal heading in cm. Negative is backward and positive is forward.", tenCm));
+                "Camera offset along the model's horizontal heading in cm. Negative is backward and positive is forward.", offsetRange));
         lookUpLimit = config.Bind(Section, "LookUpLimitDeg", 70f,
-            new ConfigDescription("Maximum angle above level in degrees.", maxPitch));
+            new ConfigDescription("Maximum angle above level in degrees.", pitchRange));
         // The down limit defaults to the top of its range, 89 degrees.
         lookDownLimit = config.Bind(Section, "LookDownLimitDeg", MaxPitchDeg,
-            new ConfigDescription("Maximum angle below level in degrees.", maxPitch));
+            new ConfigDescription("Maximum angle below level in degrees.", pitchRange));
         enableKeyboardAdjustment = config.Bind(Section, "EnableKeyboardAdjustment", true,
             "Allow the in-game camera adjustment shortcut. The mode starts off.");
         adjustmentToggleKey = config.Bind(Section, "AdjustmentToggleKey", Key.F8,
