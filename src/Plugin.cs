@@ -510,11 +510,11 @@ namespace SolteDor.FirstPersonBody
                 GameObject root = uma ? uma : avatar.playerAvatarVisuals.animBotRoot;
                 if (root && root.activeInHierarchy)
                 {
-                    Vector3 matrixShift = Vector3.zero;
-                    // Only Umamusume models supply a left-palm position and matrix shift; vanilla
-                    // models pass null and a zero shift.
-                    Vector3? palm = uma ? modelCamera.GetLeftPalmPosition(out matrixShift) : null;
-                    flashlight.Prepare(camera, avatar, palm, matrixShift, uma, materials);
+                    Vector3 palmSide = Vector3.zero;
+                    // Only Umamusume models supply a left-palm position and palm side; vanilla
+                    // models pass null and a zero side.
+                    Vector3? palm = uma ? modelCamera.GetLeftPalmPosition(out palmSide) : null;
+                    flashlight.Prepare(camera, avatar, palm, palmSide, uma, materials);
                 }
             }
             else
