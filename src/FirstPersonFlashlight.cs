@@ -75,12 +75,12 @@ internal sealed class FirstPersonFlashlight : System.IDisposable
         }
         else
         {
-            var cameraTransform = flashlight.transform;
+            var flashlightTransform = flashlight.transform;
             // delta turns the flashlight transform's frame into the follow point's frame, so the
             // mesh keeps its offset and turn relative to it: a mesh 0.1 m ahead of the flashlight
             // ends 0.1 m ahead of the follow point.
-            Quaternion delta = stockFollow.rotation * Quaternion.Inverse(cameraTransform.rotation);
-            worldPosition = stockFollow.position + delta * (transform.position - cameraTransform.position);
+            Quaternion delta = stockFollow.rotation * Quaternion.Inverse(flashlightTransform.rotation);
+            worldPosition = stockFollow.position + delta * (transform.position - flashlightTransform.position);
             rotation = delta * rotation;
         }
         copy.transform.rotation = rotation;
@@ -237,8 +237,8 @@ internal sealed class FlashlightHalo : System.IDisposable
             {
                 // A missing property gives null here, and the exception that follows is handled
                 // below.
-                var value = type.GetProperty(name);
-                value.SetValue(component, value.GetValue(source, null), null);
+                var property = type.GetProperty(name);
+                property.SetValue(component, property.GetValue(source, null), null);
             }
             Object.DontDestroyOnLoad(go);
             go.SetActive(true);
