@@ -282,13 +282,13 @@ internal sealed class ModelCameraAnchor {
         leftMiddleJoint = FindRigBone(rigAnimator, HumanBodyBones.LeftMiddleIntermediate);
         leftIndexKnuckle = FindRigBone(rigAnimator, HumanBodyBones.LeftIndexProximal);
         leftPinkyKnuckle = FindRigBone(rigAnimator, HumanBodyBones.LeftLittleProximal);
-        Transform leftUpperEye = rigAnimator.GetBoneTransform(HumanBodyBones.LeftEye);
-        Transform rightUpperEye = rigAnimator.GetBoneTransform(HumanBodyBones.RightEye);
+        Transform rigLeftEye = rigAnimator.GetBoneTransform(HumanBodyBones.LeftEye);
+        Transform rigRightEye = rigAnimator.GetBoneTransform(HumanBodyBones.RightEye);
         // Rig eye bones replace the named Eye_L/Eye_R children only when one of those is missing
         // and both rig eyes sit under the chosen head.
-        if ((!leftEye || !rightEye) && leftUpperEye && rightUpperEye && leftUpperEye.IsChildOf(head) && rightUpperEye.IsChildOf(head)) {
-            leftEye = leftUpperEye;
-            rightEye = rightUpperEye;
+        if ((!leftEye || !rightEye) && rigLeftEye && rigRightEye && rigLeftEye.IsChildOf(head) && rigRightEye.IsChildOf(head)) {
+            leftEye = rigLeftEye;
+            rightEye = rigRightEye;
         }
         leftFoot = FindRigBone(rigAnimator, HumanBodyBones.LeftFoot);
         rightFoot = FindRigBone(rigAnimator, HumanBodyBones.RightFoot);
@@ -413,10 +413,10 @@ internal sealed class CameraHeightCalibration {
         string[] parts = loadedReference.Split(',');
         if (parts.Length == 3 && float.TryParse(parts[0], System.Globalization.NumberStyles.Float, Invariant, out float height) &&
             float.TryParse(parts[1], System.Globalization.NumberStyles.Float, Invariant, out float verticalOffset) &&
-            float.TryParse(parts[2], System.Globalization.NumberStyles.Float, Invariant, out float offset) && IsValidEyeHeight(height) &&
-            Mathf.Abs(verticalOffset) <= 0.31f && Mathf.Abs(offset) <= 0.31f) {
+            float.TryParse(parts[2], System.Globalization.NumberStyles.Float, Invariant, out float depthOffset) && IsValidEyeHeight(height) &&
+            Mathf.Abs(verticalOffset) <= 0.31f && Mathf.Abs(depthOffset) <= 0.31f) {
             referenceHeight = height;
-            referenceOffset = new(0f, verticalOffset, offset);
+            referenceOffset = new(0f, verticalOffset, depthOffset);
         }
     }
 
@@ -463,10 +463,10 @@ internal sealed class JumpCameraSync {
         AnimatorStateInfo nextState = transitioning ? animator.GetNextAnimatorStateInfo(0) : default;
         // A transition into Jump, Fall or Land already counts as airborne.
         bool airborne = IsAirborneState(state.shortNameHash) || transitioning && IsAirborneState(nextState.shortNameHash);
-        bool crouchTriggered = (bool)jumpActive.GetValue(effect) || (bool)landActive.GetValue(effect);
+        bool effectActive = (bool)jumpActive.GetValue(effect) || (bool)landActive.GetValue(effect);
         // While grounded, it still runs if a jump or land effect is active, so landing motion
         // plays out.
-        if (player.CollisionController.Grounded && !airborne && !crouchTriggered) return false;
+        if (player.CollisionController.Grounded && !airborne && !effectActive) return false;
 
         Transform crouch = position.transform;
         // The stock camera target is turned into world space through the crouch transform's parent
@@ -502,9 +502,9 @@ internal sealed class JumpCameraSync {
         Vector3 positionDelta = localPosition - child.localPosition;
         // Writes only on a change of at least 0.0001 m or 0.01 degrees, after checking that the
         // world-space move is clear.
-        bool local = positionDelta.sqrMagnitude >= 0.00000001f || Quaternion.Angle(child.localRotation, localRotation) >= 0.01f;
+        bool effectChanged = positionDelta.sqrMagnitude >= 0.00000001f || Quaternion.Angle(child.localRotation, localRotation) >= 0.01f;
         Vector3 worldDelta = child.parent ? child.parent.TransformVector(positionDelta) : positionDelta;
-        if (!local || !motion.IsClear(camera, worldDelta)) return moved;
+        if (!effectChanged || !motion.IsClear(camera, worldDelta)) return moved;
         child.SetLocalPositionAndRotation(localPosition, localRotation);
         return true;
     }
