@@ -187,10 +187,8 @@ internal sealed class ModelCameraAnchor {
         // measured.
         offsetScale = heightCalibration.Apply(eyeHeight, ref standingTarget);
         Vector3 eyeTarget = eyeCenter + bodyRotation * standingTarget;
-        Vector3 cameraPosition = camera.transform.position;
-        Vector3 headPosition = head.position;
         Vector3 right = bodyRotation * Vector3.right;
-        Vector3 displacement = AnchorDisplacement(eyeTarget, headPosition, cameraPosition, right, followHead.Value);
+        Vector3 displacement = AnchorDisplacement(eyeTarget, head.position, camera.transform.position, right, followHead.Value);
         // The clamped displacement is added to the crouch transform, so the whole camera chain
         // shifts with it.
         crouchTransform.position += motion.ClampDisplacement(camera, displacement);
